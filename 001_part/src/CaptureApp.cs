@@ -13,7 +13,7 @@ using Microsoft.Win32;
 /// Order matters: the underlying value of each command is its hotkey id minus one and its index
 /// into CaptureHost.registered.
 /// </summary>
-enum Command { Snip, Pin }
+enum Command { Snip, Pin, Copy, QuickCopy, Save, Undo, Redo, Delete, DeleteAlternate, Close }
 
 static class CaptureApp
 {
