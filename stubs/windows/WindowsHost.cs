@@ -41,6 +41,7 @@ static class WindowsHost
 
         var harmony = new Harmony("capture.stubs.windows");
         harmony.Patch(AccessTools.Method(typeof(NativeWindow), "CreateHandle"), new HarmonyMethod(typeof(WindowsHost), nameof(CreateHandle)));
+        harmony.Patch(AccessTools.Method("System.Windows.Forms.Control+ControlNativeWindow:ControlFromHandle"), new HarmonyMethod(typeof(WindowsHost), nameof(ControlFromHandle)));
         harmony.Patch(AccessTools.Method(typeof(Type), "GetTypeFromProgID", new[] { typeof(string) }), new HarmonyMethod(typeof(WindowsHost), nameof(GetTypeFromProgID)));
         harmony.Patch(AccessTools.Method(typeof(Environment), "GetFolderPath", new[] { typeof(Environment.SpecialFolder) }), null, new HarmonyMethod(typeof(WindowsHost), nameof(GetFolderPath)));
         harmony.Patch(AccessTools.Method(typeof(Clipboard), "SetDataObjectImpl"), new HarmonyMethod(typeof(WindowsHost), nameof(SetDataObject)));
@@ -77,6 +78,15 @@ static class WindowsHost
         CreateParams parameters = (CreateParams)__args[0];
         if (parameters.Parent == new IntPtr(-3)) parameters.Parent = IntPtr.Zero;
         if (parameters.Caption == null) parameters.Caption = "";
+    }
+
+    /// <summary>Mono takes every window for a control's when it destroys one; a plain one has no control.</summary>
+    static bool ControlFromHandle(object[] __args, ref Control __result)
+    {
+        NativeWindow window = NativeWindow.FromHandle((IntPtr)__args[0]);
+        if (window == null || window.GetType().Name == "ControlNativeWindow") return true;
+        __result = null;
+        return false;
     }
 
     static bool GetTypeFromProgID(object[] __args, ref Type __result)
