@@ -24,7 +24,11 @@ static class LicenseFormat
     {
         try
         {
-            return key.VerifyData(Encoding.UTF8.GetBytes(device), Convert.FromBase64String(code), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            byte[] signature = Convert.FromBase64String(code);
+            // A signature is exactly as long as the modulus; any other length, such as an empty
+            // code, is refused before the key sees it.
+            return signature.Length == (key.KeySize + 7) / 8
+                && key.VerifyData(Encoding.UTF8.GetBytes(device), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
         catch (Exception error) when (!throwOnError && (error is FormatException || error is CryptographicException)) { return false; }
     }

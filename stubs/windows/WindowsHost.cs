@@ -147,10 +147,20 @@ static class WindowsHost
         }
     }
 
-    /// <summary>A .NET .exe that the program starts runs through this host too.</summary>
+    /// <summary>
+    /// A web address opens as the shell would open it, through xdg-open; a .NET .exe that the
+    /// program starts runs through this host too.
+    /// </summary>
     static void Start(Process __instance)
     {
         ProcessStartInfo info = __instance.StartInfo;
+        if (info.UseShellExecute && (info.FileName.StartsWith("https://") || info.FileName.StartsWith("http://")))
+        {
+            info.Arguments = "\"" + info.FileName + "\"";
+            info.FileName = "xdg-open";
+            info.UseShellExecute = false;
+            return;
+        }
         if (!info.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || !File.Exists(info.FileName)) return;
         using (FileStream file = File.OpenRead(info.FileName))
             if (file.ReadByte() != 'M' || file.ReadByte() != 'Z') return;
