@@ -55,6 +55,14 @@ static class Drive
         return Get<ContextMenuStrip>(host, "menu").Items.Cast<ToolStripItem>().First(item => item.Text.StartsWith(text));
     }
 
+    /// <summary>Runs an action from this thread's message loop once it turns, as a modal loop or Application.Run.</summary>
+    public static void Soon(Action action)
+    {
+        var timer = new Timer { Interval = 50 };
+        timer.Tick += delegate { timer.Dispose(); action(); };
+        timer.Start();
+    }
+
     public static Pinned OpenPin() { return Application.OpenForms.OfType<Pinned>().LastOrDefault(); }
 
     public static void CloseForms() { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose(); }

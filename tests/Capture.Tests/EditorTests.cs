@@ -76,18 +76,14 @@ public class EditorTests : IDisposable
     /// <summary>Fills in and saves the output resolution dialog once it shows.</summary>
     static void SaveResolution(bool original, int width, int height)
     {
-        EventHandler fill = null;
-        fill = delegate
+        Drive.Soon(delegate
         {
-            Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Text.EndsWith("Output resolution"));
-            if (dialog == null) return;
-            Application.Idle -= fill;
+            Form dialog = Application.OpenForms.Cast<Form>().Last(form => form.Text.EndsWith("Output resolution"));
             dialog.Controls.OfType<CheckBox>().Single().Checked = original;
             NumericUpDown[] sides = dialog.Controls.OfType<NumericUpDown>().ToArray();
             sides[0].Value = width; sides[1].Value = height;
             dialog.Controls.OfType<Button>().First(button => button.Text == "Save").PerformClick();
-        };
-        Application.Idle += fill;
+        });
         new OutputResolution(true).Show(null);
     }
 

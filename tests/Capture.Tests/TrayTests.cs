@@ -20,9 +20,11 @@ public class TrayTests : IDisposable
             Assert.Equal("Select a region  (F1)", Drive.Item(host, "Select a region").Text);
             Assert.Equal("Pin clipboard or last capture  (F3)", Drive.Item(host, "Pin clipboard").Text);
             Assert.Equal("License / Activate…  (7-day trial · 7 days left)", Drive.Item(host, "License").Text);
-            running = host;
-            Application.Idle += ExitOnce;
-            Application.Run(host);
+            // Application.Run ends on ThreadExit; Main's using then disposes the host.
+            bool exited = false;
+            host.ThreadExit += delegate { exited = true; };
+            Drive.Item(host, "Exit Capture").PerformClick();
+            Assert.True(exited);
         }
         Assert.False(tray.Visible);
         using (var other = new Hotkeys(delegate { }))
@@ -36,14 +38,6 @@ public class TrayTests : IDisposable
                 Assert.Equal("Pin clipboard or last capture  (Ctrl+Alt+F3)", Drive.Item(host, "Pin clipboard").Text);
             }
         }
-    }
-
-    static CaptureHost running;
-
-    static void ExitOnce(object sender, EventArgs args)
-    {
-        Application.Idle -= ExitOnce;
-        Drive.Item(running, "Exit Capture").PerformClick();
     }
 
     [Fact]
