@@ -55,7 +55,7 @@ static class Drive
         return Get<ContextMenuStrip>(host, "menu").Items.Cast<ToolStripItem>().First(item => item.Text.StartsWith(text));
     }
 
-    /// <summary>Runs an action from this thread's message loop once it turns, as a modal loop or Application.Run.</summary>
+    /// <summary>Runs an action from this thread's message loop once it turns, such as a modal dialog's.</summary>
     public static void Soon(Action action)
     {
         var timer = new Timer { Interval = 50 };
