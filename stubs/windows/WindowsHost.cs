@@ -1,8 +1,9 @@
 // Stand-in for the Windows host, for running Capture and CaptureSetup under Mono on Linux. It plays
 // what Windows provides and adds nothing to the programs: user32/gdi32 entry points (win32.c),
-// message-only windows, Application.ExecutablePath, COM's WScript.Shell shortcut, the Start menu
-// folder, the image clipboard (through xclip), starting other .exe files, PowerShell
-// (powershell.exe beside this file) and the machine id. It touches no trial or activation state.
+// WM_HOTKEY for a pressed hotkey, message-only windows, named mutexes seen by every process of the
+// user, Application.ExecutablePath, COM's WScript.Shell shortcut, the Start menu folder, the image
+// clipboard (through xclip), starting other .exe files, PowerShell (powershell.exe beside this
+// file) and the machine id. It touches no trial or activation state.
 // Usage: mono WindowsHost.exe PROGRAM.exe [args...]
 using System;
 using System.Diagnostics;
@@ -12,6 +13,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows.Forms;
 using HarmonyLib;
 using Microsoft.Win32;
@@ -22,6 +24,14 @@ static class WindowsHost
     static extern void mono_dllmap_insert(IntPtr image, string dll, string func, string targetDll, string targetFunc);
     [DllImport("__Internal")]
     static extern int mono_runtime_set_main_args(int count, string[] values);
+    [DllImport("win32")]
+    static extern bool WaitHotkey(out IntPtr window, out int id);
+    [DllImport("libc")]
+    static extern int open(string path, int flags, int mode);
+    [DllImport("libc")]
+    static extern int flock(int file, int operation);
+    [DllImport("libc")]
+    static extern int close(int file);
 
     static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -32,6 +42,7 @@ static class WindowsHost
             mono_dllmap_insert(IntPtr.Zero, "user32.dll", name, native, name);
         foreach (string name in new[] { "CreateRectRgn", "DeleteObject", "GetObjectW" })
             mono_dllmap_insert(IntPtr.Zero, "gdi32.dll", name, native, name);
+        mono_dllmap_insert(IntPtr.Zero, "win32", "WaitHotkey", native, "WaitHotkey");
         // Mono takes Application.ExecutablePath from the first command-line argument.
         string[] main = (string[])args.Clone();
         main[0] = Path.GetFullPath(args[0]);
@@ -47,6 +58,9 @@ static class WindowsHost
         harmony.Patch(AccessTools.Method(typeof(Clipboard), "SetDataObjectImpl"), new HarmonyMethod(typeof(WindowsHost), nameof(SetDataObject)));
         harmony.Patch(AccessTools.Method(typeof(Clipboard), "GetImage"), new HarmonyMethod(typeof(WindowsHost), nameof(GetImage)));
         harmony.Patch(AccessTools.Method(typeof(Process), "Start", Type.EmptyTypes), new HarmonyMethod(typeof(WindowsHost), nameof(Start)));
+        harmony.Patch(AccessTools.Constructor(typeof(Mutex), new[] { typeof(bool), typeof(string), typeof(bool).MakeByRefType() }), null, new HarmonyMethod(typeof(WindowsHost), nameof(NewMutex)));
+        harmony.Patch(AccessTools.Method(typeof(Mutex), "TryOpenExisting", new[] { typeof(string), typeof(Mutex).MakeByRefType() }), new HarmonyMethod(typeof(WindowsHost), nameof(TryOpenExisting)));
+        new Thread(PostHotkeys) { IsBackground = true }.Start();
 
         MethodInfo entry = Assembly.LoadFrom(main[0]).EntryPoint;
         string[] programArgs = new string[args.Length - 1];
@@ -70,6 +84,44 @@ static class WindowsHost
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
             if (key.GetValue("MachineGuid") == null)
                 key.SetValue("MachineGuid", new Guid(File.ReadAllText("/etc/machine-id").Trim()).ToString());
+    }
+
+    /// <summary>Windows posts WM_HOTKEY (0x0312, wParam = id) to the window that registered the pressed hotkey.</summary>
+    static void PostHotkeys()
+    {
+        Assembly forms = typeof(Form).Assembly;
+        MethodInfo post = forms.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
+            null, new[] { typeof(IntPtr), forms.GetType("System.Windows.Forms.Msg"), typeof(IntPtr), typeof(IntPtr) }, null);
+        object hotkey = Enum.ToObject(forms.GetType("System.Windows.Forms.Msg"), 0x0312);
+        IntPtr window; int id;
+        for (;;) if (WaitHotkey(out window, out id)) post.Invoke(null, new object[] { window, hotkey, new IntPtr(id), IntPtr.Zero });
+    }
+
+    /// <summary>
+    /// Windows shows a named mutex to every process of the session, Mono only inside one process;
+    /// so the process that creates one also holds a lock file for the name while it lives.
+    /// </summary>
+    static void NewMutex(string name, ref bool createdNew)
+    {
+        int file = createdNew && name != null ? MutexFile(name) : -1;
+        // 6 is LOCK_EX | LOCK_NB: another process holds the name.
+        if (file >= 0 && flock(file, 6) != 0) { close(file); createdNew = false; }
+    }
+
+    static bool TryOpenExisting(string name, ref Mutex result, ref bool __result)
+    {
+        int file = MutexFile(name);
+        __result = file >= 0 && flock(file, 6) != 0;
+        if (file >= 0) close(file);
+        result = __result ? new Mutex() : null;
+        return false;
+    }
+
+    /// <summary>The name's lock file under HOME, closed in child processes (O_RDWR | O_CREAT | O_CLOEXEC).</summary>
+    static int MutexFile(string name)
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".windows-host", "mutex")).FullName;
+        return open(Path.Combine(folder, name.Replace('\\', '_').Replace('/', '_')), 0x80042, 0x180);
     }
 
     /// <summary>A message-only parent (-3) becomes a hidden top-level window, Mono's nearest kind.</summary>

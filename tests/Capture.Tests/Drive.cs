@@ -14,17 +14,35 @@ static class Drive
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Drive).Assembly.Location), "..", "..", ".."));
 
-    /// <summary>Runs a program through the stand-in; returns its exit code and standard output.</summary>
-    public static Tuple<int, string> Run(string program, string arguments, string home = null)
+    /// <summary>Starts a program through the stand-in, with its standard output redirected.</summary>
+    public static Process Start(string program, string arguments, string home = null)
     {
         var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs/windows/bin/WindowsHost.exe") + "\" \"" + Path.Combine(Root, program) + "\" " + arguments)
         { UseShellExecute = false, RedirectStandardOutput = true };
         if (home != null) info.EnvironmentVariables["HOME"] = home;
-        using (Process process = Process.Start(info))
+        return Process.Start(info);
+    }
+
+    /// <summary>Runs a program through the stand-in; returns its exit code and standard output.</summary>
+    public static Tuple<int, string> Run(string program, string arguments, string home = null)
+    {
+        using (Process process = Start(program, arguments, home))
         {
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return Tuple.Create(process.ExitCode, output);
+        }
+    }
+
+    public static string NewHome() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName; }
+
+    /// <summary>Runs a Linux tool, such as xdotool on the display; returns its exit code.</summary>
+    public static int Tool(string file, string arguments)
+    {
+        using (Process tool = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }))
+        {
+            tool.WaitForExit();
+            return tool.ExitCode;
         }
     }
 
@@ -68,11 +86,7 @@ static class Drive
     public static void CloseForms() { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose(); }
 
     /// <summary>Puts text on the X clipboard from another client, so it holds no image.</summary>
-    public static void ClipboardText()
-    {
-        using (Process xclip = Process.Start(new ProcessStartInfo("bash", "-c \"printf text | xclip -selection clipboard\"") { UseShellExecute = false }))
-            xclip.WaitForExit();
-    }
+    public static void ClipboardText() { Tool("bash", "-c \"printf text | xclip -selection clipboard\""); }
 
     public static Bitmap Filled(int width, int height, Color color)
     {

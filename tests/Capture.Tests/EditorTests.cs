@@ -43,6 +43,27 @@ public class EditorTests : IDisposable
     }
 
     [Fact]
+    public void PointerToggleDrawsThePointerIntoTheSnapshot()
+    {
+        Drive.Tool("xdotool", "mousemove 100 80");
+        Rectangle bounds = SystemInformation.VirtualScreen;
+        foreach (bool toggled in new[] { false, true })
+        {
+            Bitmap snapshot = Drive.Filled(bounds.Width, bounds.Height, Color.White);
+            using (CapturedPointer pointer = CapturedPointer.Create(snapshot, bounds.Location))
+            using (var selection = new Selection(snapshot, bounds, new Shortcuts(), new List<SnipHistoryEntry>(), pointer))
+            {
+                if (toggled) Assert.True(Drive.Key(selection, Keys.Oemtilde));
+                selection.ApplyPointerToSnapshot();
+                bool drawn = false;
+                for (int x = 84; x < 116; x++)
+                    for (int y = 64; y < 96; y++) drawn |= snapshot.GetPixel(x, y).ToArgb() != Color.White.ToArgb();
+                Assert.Equal(toggled, drawn);
+            }
+        }
+    }
+
+    [Fact]
     public void EditorDrawsUndoesAndHandsOnItsOutput()
     {
         Bitmap pinned = null, remembered = null;

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -27,7 +28,7 @@ public class ProgramTests
     [Fact]
     public void InstallerInstallsAndUninstalls()
     {
-        string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        string home = Drive.NewHome();
         string folder = Path.Combine(home, ".local/share/Programs/Capture");
         string shortcut = Path.Combine(home, ".config/Microsoft/Windows/Start Menu/Programs/Capture.lnk");
         string uninstallKey = Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/capture/values.xml");
@@ -46,5 +47,31 @@ public class ProgramTests
         Assert.False(File.Exists(shortcut));
         Assert.False(File.Exists(uninstallKey));
         Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "Capture-remove-*"));
+    }
+
+    [Fact]
+    public void RunningCaptureTurnsAwayASecondStartAndTheInstaller()
+    {
+        string home = Drive.NewHome();
+        string installed = Path.Combine(home, ".local/share/Programs/Capture/Capture.exe");
+        Process capture = Drive.Start("001_part/bin/Capture.exe", "", home), second = null;
+        try
+        {
+            // The stand-in keeps Capture's named mutex as a lock file that the running Capture holds.
+            string mutex = Path.Combine(home, ".windows-host/mutex/Local_Capture.Desktop");
+            for (int wait = 0; wait < 150 && Drive.Tool("flock", "-n -E 3 \"" + mutex + "\" true") != 3; wait++) Thread.Sleep(200);
+            second = Drive.Start("001_part/bin/Capture.exe", "/startup", home);
+            Assert.True(second.WaitForExit(30000));
+            Assert.Equal(0, second.ExitCode);
+            Assert.Equal(1, Drive.Run("002_part/bin/CaptureSetup.exe", "/quiet", home).Item1);
+            Assert.False(File.Exists(installed));
+        }
+        finally
+        {
+            foreach (Process running in new[] { capture, second })
+                if (running != null && !running.HasExited) { running.Kill(); running.WaitForExit(); }
+        }
+        Assert.Equal(0, Drive.Run("002_part/bin/CaptureSetup.exe", "/quiet", home).Item1);
+        Assert.True(File.Exists(installed));
     }
 }

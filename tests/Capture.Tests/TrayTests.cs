@@ -110,16 +110,19 @@ public class TrayTests : IDisposable
     }
 
     [Fact]
-    public void ShortcutsApplySaveAndRefuseATakenKey()
+    public void ShortcutsAnswerKeyPressesApplySaveAndRefuseATakenKey()
     {
         try
         {
             using (var host = new CaptureHost())
             using (var other = new Hotkeys(delegate { }))
             {
+                Assert.True(PressOpensOverlay("F1"));
                 var changed = new Shortcuts();
                 changed[Command.Snip] = Keys.F2;
                 Assert.Null(Drive.Call(host, "ApplyShortcuts", changed));
+                Assert.False(PressOpensOverlay("F1"));
+                Assert.True(PressOpensOverlay("F2"));
                 Assert.Equal(Keys.F2, Shortcuts.Load()[Command.Snip]);
                 Assert.False(other.Register(1, Keys.F2));
                 Assert.True(other.Register(3, Keys.F1));
@@ -130,6 +133,9 @@ public class TrayTests : IDisposable
                 Assert.Equal("F4 is unavailable in Windows.", Drive.Call(host, "ApplyShortcuts", taken));
                 Assert.Equal(Keys.F2, Shortcuts.Load()[Command.Snip]);
                 Assert.False(other.Register(5, Keys.F2));
+                // Hotkeys.Dispose releases only ids 1 and 2.
+                other.Unregister(3);
+                other.Unregister(4);
             }
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Capture"))
             {
@@ -143,6 +149,27 @@ public class TrayTests : IDisposable
         {
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Capture")) key.DeleteValue("Shortcuts", false);
         }
+    }
+
+    /// <summary>
+    /// Presses a key on the display and runs this thread's message loop for up to 3 seconds;
+    /// true when the overlay opened. Snip shows it modally, so a timer inside that loop closes it.
+    /// </summary>
+    static bool PressOpensOverlay(string key)
+    {
+        bool opened = false;
+        using (var timer = new Timer { Interval = 50 })
+        {
+            timer.Tick += delegate
+            {
+                Selection overlay = Application.OpenForms.OfType<Selection>().FirstOrDefault();
+                if (overlay != null) { opened = true; overlay.DialogResult = DialogResult.Cancel; }
+            };
+            timer.Start();
+            Drive.Tool("xdotool", "key " + key);
+            for (DateTime until = DateTime.Now.AddSeconds(3); !opened && DateTime.Now < until; System.Threading.Thread.Sleep(10)) Application.DoEvents();
+        }
+        return opened;
     }
 
     [Fact]
