@@ -90,9 +90,10 @@ static class WindowsHost
     static void PostHotkeys()
     {
         Assembly forms = typeof(Form).Assembly;
+        Type message = forms.GetType("System.Windows.Forms.Msg");
         MethodInfo post = forms.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
-            null, new[] { typeof(IntPtr), forms.GetType("System.Windows.Forms.Msg"), typeof(IntPtr), typeof(IntPtr) }, null);
-        object hotkey = Enum.ToObject(forms.GetType("System.Windows.Forms.Msg"), 0x0312);
+            null, new[] { typeof(IntPtr), message, typeof(IntPtr), typeof(IntPtr) }, null);
+        object hotkey = Enum.ToObject(message, 0x0312);
         IntPtr window; int id;
         for (;;) if (WaitHotkey(out window, out id)) post.Invoke(null, new object[] { window, hotkey, new IntPtr(id), IntPtr.Zero });
     }

@@ -115,42 +115,42 @@ int UnregisterHotKey(void *window, int id)
     return result;
 }
 
+/* Called with the lock held: reads the queued events up to the first press of a registered chord. */
+static int next_press(void **window, int *id)
+{
+    while (XPending(display)) {
+        XEvent event;
+        XNextEvent(display, &event);
+        if (event.type != KeyPress && event.type != KeyRelease) continue;
+        unsigned state = event.xkey.state & (Mod1Mask | ControlMask | ShiftMask | Mod4Mask);
+        for (int i = 0; i < count; i++) {
+            hotkey *key = &hotkeys[i];
+            if (key->code != (int)event.xkey.keycode) continue;
+            if (event.type == KeyRelease) { key->held = 0; continue; }
+            if (key->mask != state || (key->held && key->norepeat)) continue;
+            key->held = 1;
+            *window = key->window;
+            *id = key->id;
+            return 1;
+        }
+    }
+    return 0;
+}
+
 /*
  * Gives the window and id of a registered chord pressed since the last call, for WM_HOTKEY, or
- * waits up to 100 ms for one and answers 0; the caller's thread thus comes back to Mono often,
- * which Mono needs in order to end the process.
+ * waits up to 100 ms for the display and answers 0; the caller's thread thus comes back to Mono
+ * often, which Mono needs in order to end the process.
  */
 int WaitHotkey(void **window, int *id)
 {
     pthread_mutex_lock(&lock);
-    for (int waited = 0; display; waited = 1) {
-        while (XPending(display)) {
-            XEvent event;
-            XNextEvent(display, &event);
-            if (event.type != KeyPress && event.type != KeyRelease) continue;
-            unsigned state = event.xkey.state & (Mod1Mask | ControlMask | ShiftMask | Mod4Mask);
-            for (int i = 0; i < count; i++) {
-                hotkey *key = &hotkeys[i];
-                if (key->code != (int)event.xkey.keycode) continue;
-                if (event.type == KeyRelease) { key->held = 0; continue; }
-                if (key->mask != state || (key->held && key->norepeat)) continue;
-                key->held = 1;
-                *window = key->window;
-                *id = key->id;
-                pthread_mutex_unlock(&lock);
-                return 1;
-            }
-        }
-        if (waited) break;
-        struct pollfd wait = { ConnectionNumber(display), POLLIN, 0 };
-        pthread_mutex_unlock(&lock);
-        poll(&wait, 1, 100);
-        pthread_mutex_lock(&lock);
-    }
-    int open = display != NULL;
+    int pressed = display && next_press(window, id);
+    /* With no display yet the fd is -1, which poll skips, so it only waits. */
+    struct pollfd wait = { display ? ConnectionNumber(display) : -1, POLLIN, 0 };
     pthread_mutex_unlock(&lock);
-    if (!open) poll(NULL, 0, 100);
-    return 0;
+    if (!pressed) poll(&wait, 1, 100);
+    return pressed;
 }
 
 /* A cursor handle: the X server's cursor image as premultiplied ARGB, kept per cursor serial. */
