@@ -164,7 +164,7 @@ internal sealed class Editor : Form
             header.Controls.Add(new PictureBox { Left = 6, Top = 4, Width = 16, Height = 16,
                 SizeMode = PictureBoxSizeMode.Zoom, Image = headerLogo });
             header.Controls.Add(new Label { Left = 28, Top = 4, AutoSize = true,
-                ForeColor = Color.FromArgb(34, 54, 70), Text = "Capture 1.4.9" });
+                ForeColor = Color.FromArgb(34, 54, 70), Text = "Capture " + CaptureApp.Version });
             Controls.Add(header);
             header.BringToFront();
         }
@@ -246,7 +246,7 @@ internal sealed class Editor : Form
     private void UpdateTitle()
     {
         Size output = resolution.Size;
-        Text = string.Format("Capture {0} · {1} · {2} × {3}", "1.4.9", UiLanguage.Text("Edit screenshot"), crop.Width, crop.Height);
+        Text = string.Format("Capture {0} · {1} · {2} × {3}", CaptureApp.Version, UiLanguage.Text("Edit screenshot"), crop.Width, crop.Height);
         if (!output.IsEmpty) Text += string.Format(" → {0} × {1}", output.Width, output.Height);
         if (cropSizeLabel != null)
         {
@@ -758,8 +758,8 @@ internal sealed class Editor : Form
     {
         Rectangle target = Target();
         Rectangle view = PreviewView();
-        return new Point(target.X + (int)Math.Round((double)((p.X - view.X) * target.Width / view.Width)),
-            target.Y + (int)Math.Round((double)((p.Y - view.Y) * target.Height / view.Height)));
+        return new Point(target.X + (int)Math.Round((p.X - view.X) * target.Width / view.Width),
+            target.Y + (int)Math.Round((p.Y - view.Y) * target.Height / view.Height));
     }
 
     private Point[] Handles(Mark mark)
@@ -1013,13 +1013,13 @@ internal sealed class Editor : Form
             }
             return;
         }
-        using (GraphicsPath graphics = Shape(mark))
+        using (GraphicsPath path = Shape(mark))
         using (Pen pen = new Pen(mark.Color, mark.Size) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
-            if (graphics.PointCount > 0)
+            if (path.PointCount > 0)
             {
                 if (mark.Tool == Tool.Arrow)
-                    using (AdjustableArrowCap arrow = new AdjustableArrowCap(3, 4)) { pen.CustomEndCap = arrow; g.DrawPath(pen, graphics); }
-                else g.DrawPath(pen, graphics);
+                    using (AdjustableArrowCap arrow = new AdjustableArrowCap(3, 4)) { pen.CustomEndCap = arrow; g.DrawPath(pen, path); }
+                else g.DrawPath(pen, path);
             }
             else if (mark.Tool == Tool.Pen)
                 using (SolidBrush brush = new SolidBrush(mark.Color)) g.FillEllipse(brush, p.X - mark.Size / 2f,
@@ -1192,10 +1192,10 @@ internal sealed class Editor : Form
         };
         foreach (Rectangle frame in cases)
         {
-            Rectangle hud = PlaceToolbar(frame, work, size);
-            Rectangle title = PlaceTitleBar(frame, work, hud, 24);
-            if (title.IsEmpty || !work.Contains(hud) || !work.Contains(title)
-                || hud.IntersectsWith(title)) return false;
+            Rectangle toolbar = PlaceToolbar(frame, work, size);
+            Rectangle title = PlaceTitleBar(frame, work, toolbar, 24);
+            if (title.IsEmpty || !work.Contains(toolbar) || !work.Contains(title)
+                || toolbar.IntersectsWith(title)) return false;
         }
 
         using (Bitmap bitmap = new Bitmap(200, 150))
@@ -1299,11 +1299,11 @@ internal sealed class Editor : Form
         AdjustMark(new Point(endpoint.X + 10, endpoint.Y));
         FinishMove();
         if (line.Points[0] != new Point(22, 85) || line.Points[1] != new Point(80, 80)) return false;
-        Tool[] arrows = { Tool.Arrow, Tool.Ellipse, Tool.Triangle, Tool.Diamond };
-        foreach (Tool arrow in arrows)
+        Tool[] shapes = { Tool.Arrow, Tool.Ellipse, Tool.Triangle, Tool.Diamond };
+        foreach (Tool shape in shapes)
         {
-            line.Tool = arrow;
-            using (GraphicsPath graphics = Shape(line)) if (graphics.PointCount < 2) return false;
+            line.Tool = shape;
+            using (GraphicsPath path = Shape(line)) if (path.PointCount < 2) return false;
         }
         ProcessCmdKey(ref enter, Keys.Delete);
         if (marks.Contains(line)) return false;
@@ -1319,10 +1319,10 @@ internal sealed class Editor : Form
         Redo();
         if (marks.Contains(line)) return false;
 
-        Point cropGrip = CanvasPoint(crop.Location);
-        BeginMark(canvas, new MouseEventArgs(MouseButtons.Left, 1, cropGrip.X, cropGrip.Y, 0));
-        if (this.cropGrip != 0) return false;
-        AdjustCrop(new Point(cropGrip.X + 6, cropGrip.Y + 7));
+        Point corner = CanvasPoint(crop.Location);
+        BeginMark(canvas, new MouseEventArgs(MouseButtons.Left, 1, corner.X, corner.Y, 0));
+        if (cropGrip != 0) return false;
+        AdjustCrop(new Point(corner.X + 6, corner.Y + 7));
         FinishCrop();
         // The note stays at its image position after the crop changes, because mark coordinates
         // are absolute image pixels.
