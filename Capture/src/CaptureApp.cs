@@ -69,8 +69,8 @@ static class CaptureApp
     {
         // Box must normalise a drag in any direction: dragging from (42,70) back to (12,25) gives
         // x 12, y 25, width 30, height 45.
-        Rectangle exact = Selection.Box(new Point(42, 70), new Point(12, 25));
-        if (exact != new Rectangle(12, 25, 30, 45)) return 1;
+        Rectangle box = Selection.Box(new Point(42, 70), new Point(12, 25));
+        if (box != new Rectangle(12, 25, 30, 45)) return 1;
         long start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
         // The trial lasts 7 days, and the checks pin its edges: 7 days at the start, 1 day one
         // tick before day 7 ends, 0 at exactly 7 days, and 0 when the second argument is 10 days

@@ -9,10 +9,10 @@ using System.Windows.Forms;
 /// </summary>
 sealed class Hotkeys : NativeWindow, IDisposable
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll", SetLastError = true)]
     static extern bool RegisterHotKey(IntPtr handle, int id, uint modifiers, uint key);
 
-    [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll", SetLastError = true)]
     static extern bool UnregisterHotKey(IntPtr handle, int id);
 
     readonly Action<int> action;
@@ -83,8 +83,8 @@ sealed class CapturedPointer : IDisposable
         if (!GetIconInfo(info.Cursor, out icon)) return null;
         try
         {
-            NativeBitmap source; IntPtr origin = icon.Color != IntPtr.Zero ? icon.Color : icon.Mask;
-            if (GetBitmap(origin, Marshal.SizeOf(typeof(NativeBitmap)), out source) == 0) return null;
+            NativeBitmap source; IntPtr bitmap = icon.Color != IntPtr.Zero ? icon.Color : icon.Mask;
+            if (GetBitmap(bitmap, Marshal.SizeOf(typeof(NativeBitmap)), out source) == 0) return null;
             // A monochrome cursor has no colour bitmap, and its mask stacks the AND and XOR
             // halves, so the visible height is half, e.g. a 32x64 mask gives a 32x32 cursor.
             int visibleHeight = icon.Color == IntPtr.Zero ? source.Height / 2 : source.Height;

@@ -235,7 +235,7 @@ sealed class Selection : Form {
     /// <summary>
     /// The area to repaint when the selection changes is the union of the old and new boxes, each
     /// grown by 2 px to cover the 2 px pen, minus their shared interior shrunk by 2 px. For
-    /// example, 10,10,150x120 changing to 10,10,155x117 leaves 12..158 by 12..127 untouched, so
+    /// example, 10,10,150x120 changing to 10,10,155x117 leaves 12..158 by 12..125 untouched, so
     /// only the edges repaint.
     /// </summary>
     static Region ChangedRegion(Rectangle before, Rectangle after) {
@@ -324,9 +324,7 @@ sealed class Selection : Form {
             // The pointer is moved as a 1x1 box so it uses the same clamping as the selection and
             // stays within the snapshot.
             Rectangle current = new Rectangle(point, new Size(1, 1));
-            Rectangle pointerTarget = MoveRegion(current, snapshot.Size, x, y);
-            Point target = pointerTarget.Location;
-            Cursor.Position = PointToScreen(target);
+            Cursor.Position = PointToScreen(MoveRegion(current, snapshot.Size, x, y).Location);
             if (tracking) SetRegion(Box(start, Limit(PointToClient(Cursor.Position))));
         } else {
             if (RegionBox.Width > 1 && RegionBox.Height > 1) {
