@@ -27,11 +27,11 @@ sealed class OnlineCheckout {
     /// <summary>Reads the checkout endpoint embedded in the assembly.</summary>
     public OnlineCheckout(string device) {
         this.device = device;
-        using (var stream = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Capture.CheckoutEndpoint"))) {
+        using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Capture.CheckoutEndpoint"))) {
             Uri result;
             // Plain HTTP is accepted only for a loopback server; any other endpoint leaves
             // Available false.
-            if (Uri.TryCreate(stream.ReadToEnd().Trim().TrimEnd('/') + "/", UriKind.Absolute, out result) &&
+            if (Uri.TryCreate(reader.ReadToEnd().Trim().TrimEnd('/') + "/", UriKind.Absolute, out result) &&
                 (result.Scheme == "https" || (result.Scheme == "http" && result.Host == "127.0.0.1")))
                 endpoint = result;
         }
@@ -85,8 +85,7 @@ sealed class OnlineCheckout {
             token = BitConverter.ToString(data).Replace("-", "").ToLowerInvariant();
             using (var key = Registry.CurrentUser.CreateSubKey(RegistryPath)) key.SetValue("CheckoutToken", token);
         }
-        string result = await Send(endpoint, device, "start", token);
-        string link = result;
+        string link = await Send(endpoint, device, "start", token);
         // These server replies mean no payment page is needed, so nothing is opened.
         if (link == "expired" || link == "paid") return;
         Process.Start(CheckoutLink(link).AbsoluteUri);

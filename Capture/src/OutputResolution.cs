@@ -78,13 +78,13 @@ internal sealed class OutputResolution
             // Clamped to 1 so a very thin capture never rounds to a zero-sized target.
             int width = Math.Max(1, (int)Math.Round(input.Width * scale)), height = Math.Max(1, (int)Math.Round(input.Height * scale));
             var target = new Rectangle((output.Width - width) / 2, (output.Height - height) / 2, width, height);
-            using (var graphics = Graphics.FromImage(result)) using (var source = new ImageAttributes())
+            using (var graphics = Graphics.FromImage(result)) using (var attributes = new ImageAttributes())
             {
                 // Mirrors edge pixels when bicubic filtering samples past the source edge, so the
                 // fitted image doesn't get a dark or faded rim blended in from outside the bitmap.
-                source.SetWrapMode(WrapMode.TileFlipXY);
+                attributes.SetWrapMode(WrapMode.TileFlipXY);
                 graphics.Clear(Color.FromArgb(26, 33, 46)); graphics.InterpolationMode = InterpolationMode.HighQualityBicubic; graphics.PixelOffsetMode = PixelOffsetMode.Half;
-                graphics.DrawImage(input, target, 0, 0, input.Width, input.Height, GraphicsUnit.Pixel, source);
+                graphics.DrawImage(input, target, 0, 0, input.Width, input.Height, GraphicsUnit.Pixel, attributes);
             }
             return result;
         }
