@@ -64,11 +64,11 @@ internal static class Setup {
                 // once it finishes.
                 var remover = Path.Combine(Path.GetTempPath(), "Capture-remove-" + Guid.NewGuid().ToString("N") + ".exe");
                 File.Copy(Application.ExecutablePath, remover);
-                using (var parent = Process.Start(remover, "/remove " + Process.GetCurrentProcess().Id + (quiet ? " /quiet" : ""))) {
+                using (var removal = Process.Start(remover, "/remove " + Process.GetCurrentProcess().Id + (quiet ? " /quiet" : ""))) {
                     // Single quotes are doubled because the path sits inside a PowerShell
                     // single-quoted literal; Wait-Process keeps the file from being deleted while
                     // the copy still runs.
-                    var start = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -WindowStyle Hidden -Command \"Wait-Process -Id " + parent.Id + " -ErrorAction SilentlyContinue; Remove-Item -LiteralPath '" + remover.Replace("'", "''") + "' -ErrorAction SilentlyContinue\"");
+                    var start = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -WindowStyle Hidden -Command \"Wait-Process -Id " + removal.Id + " -ErrorAction SilentlyContinue; Remove-Item -LiteralPath '" + remover.Replace("'", "''") + "' -ErrorAction SilentlyContinue\"");
                     start.UseShellExecute = false; start.CreateNoWindow = true;
                     using (var _ = Process.Start(start)) {}
                 }
